@@ -329,8 +329,8 @@ namespace MLxReceiver
 
                             this.lastWatchDogCount = - 1;
 
-                            dataRecevedList.Clear();
                         }
+                        dataRecevedList.Clear();
                         break;
                 }
             }
