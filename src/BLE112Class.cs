@@ -169,7 +169,8 @@ namespace MLxReceiver
 
             // シェアービューワから受信待ち状態にする
             string hostname = "JalbevioVoice_" + Environment.MachineName;
-            byte[] b = Encoding.ASCII.GetBytes(hostname);
+            // アドバタイズデータは31バイトまでのため、名前は26バイト（31 - フラグ3 - 長さと種別2）までにする
+            byte[] b = Encoding.ASCII.GetBytes(hostname).Take(26).ToArray();
             byte len = Convert.ToByte(b.Length + 1);
             byte[] b_adv = new byte[] { len, 0x09 }.Concat(b).ToArray();
             byte[] buf = new byte[] { 0x02, 0x01, 0x1A }.Concat(b_adv).ToArray();
@@ -356,7 +357,7 @@ namespace MLxReceiver
 
                     this.lastWatchDogCount = -1;
                 }
-                else
+                else if ((e.flags & 0x01) == 0)   //未接続の通知のみエラー（接続済みの接続のパラメータ変更などは何もしない）
                 {
                     throw new Exception(string.Format("at {0} error = {1}", "ble_cmd_attclient_read_by_group_type", "(e.flags & 0x05) != 0x05"));
                 }

@@ -56,6 +56,10 @@ namespace Bled112StandIn
                     case "end":
                         SendValue(Encoding.ASCII.GetBytes(arg), false);
                         break;
+                    case "update":
+                        //接続パラメータの変更：flags(接続済み|パラメータ変更)
+                        Send(0x80, 3, 0, new byte[] { 0, 0x09, 1, 2, 3, 4, 5, 6, 0, 24, 0, 100, 0, 0, 0, 0xff });
+                        break;
                     case "drop":
                         //connection, reason
                         Send(0x80, 3, 4, new byte[] { 0, 0x13, 0x02 });

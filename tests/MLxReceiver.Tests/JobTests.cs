@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -123,7 +124,34 @@ namespace MLxReceiver.Tests
             {
                 Assert.NotNull(s.WaitFor(BLEEventType.STATUS, "CONNECT_WAITING", 0));
             }
+            //Windowsの既定のような15文字のコンピュータ名でも開始できる（ホスト名はこのスレッドでだけ変える）
+            Exception error = null;
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    Assert.Equal(0, unshare(0x04000000));   //CLONE_NEWUTS
+                    Assert.Equal(0, sethostname("DESKTOP-ABC1234", (IntPtr)15));
+                    using (Session s = new Session())
+                    {
+                        Assert.NotNull(s.WaitFor(BLEEventType.STATUS, "CONNECT_WAITING", 0));
+                    }
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            thread.Start();
+            thread.Join();
+            Assert.Null(error);
         }
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int unshare(int flags);
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int sethostname(string name, IntPtr length);
 
         [Fact]
         public void Login_ByThreePartIdOrEomUser()
@@ -132,7 +160,8 @@ namespace MLxReceiver.Tests
             {
                 s.Connect();
                 Assert.NotNull(s.WaitFor(BLEEventType.STATUS, "CONNECTED"));
-                s.Send("data 34.hanako.xyz", "end EOM_USER");
+                //接続パラメータが変わっても受信を続ける
+                s.Send("update", "data 34.hanako.xyz", "end EOM_USER");
                 Assert.NotNull(s.WaitFor(BLEEventType.LOGIN_USER, "34.hanako.xyz"));
             }
             using (Session s = new Session())
