@@ -136,7 +136,7 @@ namespace MLxReceiver
             {
                 //認証コードが送られてくるのを待つ
                 ble_cmd_attclient_read_long(
-                    connection: (int)connection_handle,
+                    connection: connection_handle,
                     chrhandle: this.att_handle_measurement
                     );
             }
@@ -407,7 +407,7 @@ namespace MLxReceiver
         /// <param name="on">true：ON、false：OFF</param>
         public void PowerON_OFF(bool on)
         {
-            this.ble_cmd_hardware_set_txpower((int)(on == true ? 0x08 : 0x00));
+            this.ble_cmd_hardware_set_txpower(on == true ? 0x08 : 0x00);
         }
 
         /// <summary>
