@@ -492,7 +492,7 @@ namespace MLxReceiver
                     Array.Copy(retData, retData.Length - headerLen, retHeader, 0, headerLen);
                     string retHeaderString = Encoding.UTF8.GetString(retHeader);
 
-                    if((retHeaderString.Length != 10) || (retHeaderString.Substring(0, 1) != "(") || (retHeaderString.Substring(9, 1) != ")"))
+                    if((retHeaderString.Length != headerLen) || (retHeaderString.Substring(0, 1) != "(") || (retHeaderString.Substring(9, 1) != ")"))
                     {
                         recvorg = "(" + retData.Length + " / 不明)";
 
@@ -561,7 +561,7 @@ namespace MLxReceiver
                     Array.Copy(retData, retData.Length - headerLen, retHeader, 0, headerLen);
                     string retHeaderString = Encoding.UTF8.GetString(retHeader);
 
-                    if((retHeaderString.Length != 10) || (retHeaderString.Substring(0, 1) != "(") || (retHeaderString.Substring(9, 1) != ")"))
+                    if((retHeaderString.Length != headerLen) || (retHeaderString.Substring(0, 1) != "(") || (retHeaderString.Substring(9, 1) != ")"))
                     {
                         recvorg = "(" + retData.Length + " / 不明)";
 
