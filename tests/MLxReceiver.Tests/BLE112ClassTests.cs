@@ -110,7 +110,7 @@ namespace MLxReceiver.Tests
         }
     }
 
-    public class JobTests
+    public class BLE112ClassTests
     {
         private static string Trailer(int length)
         {
